@@ -316,3 +316,13 @@ public partial class DawnPlugin
         _auroraMesh.bounds = SkyBounds;
     }
 }
+
+/// <summary>
+/// The menu casts the index of AuroraModes to this, so the order follows that list.
+/// </summary>
+public enum AuroraMode
+{
+    Sometimes,
+    EveryNight,
+    Off
+}

@@ -172,3 +172,12 @@ public partial class DawnPlugin
         return 90f + 180f * ((since - day) / (24f - day));
     }
 }
+
+/// <summary>
+/// The menu casts the index of ClockModes to this, so the order follows that list.
+/// </summary>
+public enum TimeMode
+{
+    Cycle,
+    RealClock
+}

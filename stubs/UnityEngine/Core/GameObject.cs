@@ -1,0 +1,131 @@
+/* Stand-in for Unity's GameObject, Component, Behaviour and MonoBehaviour: objects with components
+ * and a transform hierarchy, active flags, AddComponent (calling Awake), lookups and Destroy. */
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public sealed class GameObject : Object
+    {
+        private readonly List<Component> _components = new List<Component>();
+        private bool _activeSelf = true;
+        private bool _dying;
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name)
+        {
+            this.name = name;
+            transform = new Transform();
+            Attach(transform);
+        }
+
+        public Transform transform { get; }
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool activeSelf => _activeSelf;
+        public bool activeInHierarchy => _activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
+
+        public void SetActive(bool value)
+        {
+            _activeSelf = value;
+            Wake();
+        }
+
+        // Unity makes components through the engine; here any constructor, public or not, will do.
+        public T AddComponent<T>() where T : Component
+        {
+            var component = (T)Activator.CreateInstance(typeof(T), nonPublic: true);
+            Attach(component);
+            if (component is MonoBehaviour behaviour && activeInHierarchy) FrameLoop.Wake(behaviour);
+            return component;
+        }
+
+        public T GetComponent<T>()
+        {
+            foreach (Component c in _components) if (c is T t) return t;
+            return default;
+        }
+
+        // Unity clears the list first; inactive objects (and so their children) are skipped
+        // unless includeInactive.
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            Collect(includeInactive, result);
+        }
+
+        private void Collect<T>(bool includeInactive, List<T> result)
+        {
+            if (!includeInactive && !activeInHierarchy) return;
+            foreach (Component c in _components) if (c is T t) result.Add(t);
+            for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.Collect(includeInactive, result);
+        }
+
+        private void Attach(Component component)
+        {
+            component.Owner = this;
+            _components.Add(component);
+        }
+
+        // Behaviours added while the object was inactive get their Awake once it becomes active,
+        // as in Unity.
+        internal void Wake()
+        {
+            if (!activeInHierarchy) return;
+            foreach (Component c in _components.ToArray())
+                if (c is MonoBehaviour b && b != null && !b.Awoken) FrameLoop.Wake(b);
+            foreach (Transform child in transform.Children()) child.gameObject.Wake();
+        }
+
+        // Children first, then this object's components; OnDestroy only reaches behaviours that
+        // were awake, as in Unity.
+        internal void DestroyHierarchy()
+        {
+            if (_dying) return;
+            _dying = true;
+            foreach (Transform child in transform.Children()) child.gameObject.DestroyHierarchy();
+            foreach (Component c in _components.ToArray()) if (!(c is Transform)) RemoveComponent(c);
+            transform.SetParent(null, false);
+            _components.Clear();
+            transform.Kill();
+            Kill();
+        }
+
+        // Unity refuses to destroy a Transform on its own.
+        internal void RemoveComponent(Component component)
+        {
+            if (component is Transform || !_components.Remove(component)) return;
+            if (component is MonoBehaviour b && b.Awoken) FrameLoop.Send(b, "OnDestroy");
+            component.Kill();
+        }
+    }
+
+    public class Component : Object
+    {
+        internal GameObject Owner;
+
+        public GameObject gameObject => Owner;
+        public Transform transform => Owner.transform;
+        public string tag { get => Owner.tag; set => Owner.tag = value; }
+
+        internal override Object NameOwner => Owner is null ? this : Owner;
+
+        public T GetComponent<T>() => Owner.GetComponent<T>();
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) =>
+            Owner.GetComponentsInChildren(includeInactive, result);
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && Owner.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        // Set once Awake has been sent; OnDestroy is only sent to behaviours that woke.
+        internal bool Awoken;
+    }
+}
