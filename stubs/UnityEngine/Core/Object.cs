@@ -65,6 +65,13 @@ namespace UnityEngine
             else obj.Kill();
         }
 
+        // Unity throws when a script writes through a reference to a destroyed object.
+        internal void ThrowIfDestroyed()
+        {
+            if (_destroyed)
+                throw new MissingReferenceException($"The object of type '{GetType().Name}' has been destroyed but you are still trying to access it.");
+        }
+
         internal void Kill()
         {
             _destroyed = true;
@@ -129,5 +136,10 @@ namespace UnityEngine
             foreach (Object o in Object.Live) if (o is T t) found.Add(t);
             return found.ToArray();
         }
+    }
+
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
     }
 }

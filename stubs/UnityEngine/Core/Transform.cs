@@ -49,20 +49,20 @@ namespace UnityEngine
             if (parent != null) gameObject.Wake();
         }
 
-        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
-        public Vector3 localScale { get => _localScale; set => _localScale = value; }
+        public Vector3 localPosition { get => _localPosition; set { ThrowIfDestroyed(); _localPosition = value; } }
+        public Quaternion localRotation { get => _localRotation; set { ThrowIfDestroyed(); _localRotation = value; } }
+        public Vector3 localScale { get => _localScale; set { ThrowIfDestroyed(); _localScale = value; } }
 
         public Vector3 position
         {
             get => _parent is null ? _localPosition : _parent.TransformPoint(_localPosition);
-            set => _localPosition = _parent is null ? value : _parent.InverseTransformPoint(value);
+            set => localPosition = _parent is null ? value : _parent.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
         {
             get => _parent is null ? _localRotation : _parent.rotation * _localRotation;
-            set => _localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
+            set => localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
         // Lossy as in Unity: per-axis products that ignore skew from rotated, unevenly scaled parents.
@@ -89,8 +89,8 @@ namespace UnityEngine
 
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
         {
-            _localPosition = localPosition;
-            _localRotation = localRotation;
+            this.localPosition = localPosition;
+            this.localRotation = localRotation;
         }
 
         public Vector3 TransformPoint(Vector3 position)
