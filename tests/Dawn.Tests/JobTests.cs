@@ -273,9 +273,14 @@ public class JobTests
         }
         Assert.Equal(first, stars.colors32);
 
-        NewWorld("Time.StartHour = 12", "Sky.Stars = false");
+        NewWorld("Time.StartHour = 1", "Sky.Stars = false");
         Start();
         Assert.False(Shown("Stars"));
+        Assert.True(Shown("Disc"));
+
+        // At noon the moon is down.
+        NewWorld("Time.StartHour = 12.75");
+        Start();
         Assert.False(Shown("Disc"));
     }
 

@@ -98,7 +98,7 @@ public class RuleTests
         Material sky = RenderSettings.skybox;
         Color horizon = sky.GetColor("_SkyGradientBottom").linear
                         + sky.GetColor("_HorizonLineColor").linear * sky.GetFloat("_HorizonLineContribution");
-        Near(new Color(horizon.r, horizon.g, horizon.b, shallow.a), world.Water.GetColor("_ShallowColor"));
+        Near(new Color(horizon.r, horizon.g, horizon.b, shallow.a), world.Water.GetColor("_ShallowColor"), 0.0001f);
         float grey = foam.grayscale * 0.5f;
         Near(new Color(grey, grey, grey, foam.a), world.Water.GetColor("_FoamColor"));
     }
