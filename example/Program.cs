@@ -31,8 +31,7 @@ public static class Program
         FrameLoop.PressKey(KeyCode.F8);
         FrameLoop.Frame(FrameSeconds);
         Console.WriteLine("Menu:");
-        foreach (FrameLoop.DrawnItem item in FrameLoop.Drawn.Where(d => !string.IsNullOrEmpty(d.Text)))
-            Console.WriteLine($"  {item.Text}");
+        Console.WriteLine(FrameLoop.DrawnText());
         FrameLoop.PressKey(KeyCode.Escape);
         FrameLoop.Frame(FrameSeconds);
     }

@@ -40,6 +40,9 @@ public static class Harness
     /// </summary>
     public static World NewWorld(params string[] settings)
     {
+        // The last test's plug-in is destroyed before the folder changes, so its teardown stays in
+        // its own log.
+        FrameLoop.Reset();
         string folder = Path.Combine(Path.GetTempPath(), "dawn-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
         Directory.SetCurrentDirectory(folder);
@@ -50,7 +53,6 @@ public static class Harness
             foreach (string setting in section) file.Append(setting.Substring(section.Key.Length + 1)).Append('\n');
         }
         File.WriteAllText(ConfigPath, file.ToString());
-        FrameLoop.Reset();
         return World.Build();
     }
 

@@ -53,7 +53,6 @@ namespace UnityEngine
 
         internal static IEnumerable<Object> Live => _live;
 
-        public int GetInstanceID() => _id;
 
         // Unity destroys at the end of the frame; here it happens at once, which the plug-in's
         // null checks handle the same way.

@@ -37,8 +37,6 @@ namespace UnityEngine.SceneManagement
         // The default scene is Unity's invalid one: build index -1 and no name.
         public int buildIndex => _handle == 0 ? -1 : _buildIndex;
         public string name => _name ?? "";
-        public int handle => _handle;
-        public bool IsValid() => _handle != 0;
 
         public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
         public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;

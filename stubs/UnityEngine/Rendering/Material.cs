@@ -82,7 +82,6 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         // An empty value removes the override, as in Unity.
@@ -92,8 +91,5 @@ namespace UnityEngine
             else _tags[tag] = val;
         }
 
-        // Stand-in shaders carry no tags of their own, so only override tags are found.
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") =>
-            _tags.TryGetValue(tag, out string value) ? value : defaultValue;
     }
 }

@@ -55,9 +55,6 @@ namespace UnityEngine
             Reinitialize(width, height);
         }
 
-        // Apply(..., makeNoLongerReadable: true) drops the CPU copy, after which pixel access fails.
-        public bool isReadable => _pixels != null;
-
         internal void Reinitialize(int width, int height)
         {
             this.width = width;
@@ -75,8 +72,6 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
         }
-
-        public Color32[] GetPixels32() => Array.ConvertAll(Pixels(), c => (Color32)c);
 
         // Unity samples at u * width - 0.5 between the four nearest pixels, wrapped or clamped by
         // the wrap mode.
