@@ -182,23 +182,21 @@ public class World
     {
         var go = new GameObject(name);
         go.transform.position = position;
-        go.AddComponent<MeshFilter>().sharedMesh = Cube;
+        go.AddComponent<MeshFilter>().sharedMesh = NewCube();
         var renderer = go.AddComponent<MeshRenderer>();
         renderer.sharedMaterials = materials;
         return renderer;
     }
 
-    private static Mesh Cube
+    // A mesh per model, as each world's meshes go with it when the engine is reset.
+    private static Mesh NewCube()
     {
-        get
-        {
-            var mesh = new Mesh { name = "Cube" };
-            var corners = new Vector3[8];
-            for (int i = 0; i < 8; i++)
-                corners[i] = new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f);
-            mesh.vertices = corners;
-            mesh.RecalculateBounds();
-            return mesh;
-        }
+        var mesh = new Mesh { name = "Cube" };
+        var corners = new Vector3[8];
+        for (int i = 0; i < 8; i++)
+            corners[i] = new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f);
+        mesh.vertices = corners;
+        mesh.RecalculateBounds();
+        return mesh;
     }
 }

@@ -46,13 +46,11 @@ namespace UnityEngine
         public Plane(Vector3 inNormal, Vector3 inPoint)
         {
             normal = inNormal.normalized;
-            distance = -Dot(normal, inPoint);
+            distance = -Vector3.Dot(normal, inPoint);
         }
 
         // Positive on the side the normal points to.
-        public float GetDistanceToPoint(Vector3 point) => Dot(normal, point) + distance;
-
-        private static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
     }
 
     public static class GeometryUtility
