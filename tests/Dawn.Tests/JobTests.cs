@@ -121,7 +121,8 @@ public class JobTests
         Assert.Contains(MenuTime(), new[] { now.AddMinutes(-1).ToString("HH:mm"), now.ToString("HH:mm") });
         Click(FrameLoop.Find("Noon"));
         Run(1);
-        Assert.Contains(MenuTime(), new[] { "12:45", "12:46" });
+        // The shift is a float of hours and the label floors the minutes, so 12:45 can read 12:44.
+        Assert.Contains(MenuTime(), new[] { "12:44", "12:45", "12:46" });
     }
 
     [Fact]
