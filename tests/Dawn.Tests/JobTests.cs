@@ -464,9 +464,13 @@ public class JobTests
         Object.Destroy(Named<MeshRenderer>("Stars").transform.parent.gameObject);
         FrameLoop.Frame(Step);
         Assert.Equal(before, Snapshot(world));
-        Entry<bool>(dawn, "General", "Enabled").Value = false;
-        Entry<bool>(dawn, "General", "Enabled").Value = true;
+        // The menu's Enabled switch, clicked off and on as the notice invites.
+        OpenMenu();
+        Click(FrameLoop.ControlBeside("Enabled"));
+        Assert.False(Entry<bool>(dawn, "General", "Enabled").Value);
+        Click(FrameLoop.ControlBeside("Enabled"));
         FrameLoop.Frame(Step);
+        Assert.Null(FrameLoop.Find("Dawn hit an error and turned itself off. See BepInEx/LogOutput.log."));
         Assert.True(Shown("Stars"));
         Assert.Equal(3, Log.Split("Dawn ready.").Length - 1);
     }

@@ -1,7 +1,7 @@
 /* Stand-in only, not a Unity type: the IMGUI part of the frame loop (see Core/FrameLoop.cs) and
- * the host's mouse and screen. Each frame, after the cameras, OnGUI runs for the Layout event,
- * then for each mouse event sent since the last frame, then for Repaint; what that Repaint draws
- * is the screen, as text with rects.
+ * the host's mouse and screen. Each frame, after the cameras, OnGUI runs for each mouse event
+ * sent since the last frame, then for Repaint, each one after a Layout event as in Unity; what
+ * that Repaint draws is the screen, as text with rects.
  *
  * Host API (GUI points: screen pixels, origin top-left, y down):
  *   FrameLoop.MouseDown(point), MouseDrag(point), MouseUp(point)  queue a left-button event for
@@ -121,14 +121,17 @@ namespace UnityEngine
             try
             {
                 GUILayoutUtility.ForgetAll();
-                SendGUI(behaviours, EventType.Layout, Input.mouseGui);
                 foreach ((EventType type, Vector2 point) in events)
                 {
                     // The button state changes as each event arrives, so OnGUI sees it as Unity's does.
                     if (type == EventType.MouseDown) GUI.BeginPress(point);
                     Input.SetMouse(point, type != EventType.MouseUp);
+                    // As in Unity, a Layout event comes before each other event, so an event that
+                    // changed what OnGUI draws is followed by a fresh layout.
+                    SendGUI(behaviours, EventType.Layout, point);
                     SendGUI(behaviours, type, point);
                 }
+                SendGUI(behaviours, EventType.Layout, Input.mouseGui);
                 GUI.Drawing = drawing;
                 SendGUI(behaviours, EventType.Repaint, Input.mouseGui);
             }
