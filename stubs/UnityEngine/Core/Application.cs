@@ -17,7 +17,6 @@ namespace UnityEngine
     {
         None,
         Locked,
-        Confined
     }
 
     public static class Cursor

@@ -92,12 +92,6 @@ namespace UnityEngine
 
         public static void SetBatchMode(bool on) => Application.isBatchMode = on;
 
-        public static void SetScreenSize(int width, int height)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
-
         // Back to an empty engine for the next test. Root objects are destroyed so behaviours get
         // OnDestroy as in a scene unload; a throw there belongs to the test before and must not
         // leave its world behind, so it is dropped. Assets have nothing to call and are simply

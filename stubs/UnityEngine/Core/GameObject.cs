@@ -11,7 +11,6 @@ namespace UnityEngine
         private bool _activeSelf = true;
         private bool _dying;
 
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -23,14 +22,8 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value)
-        {
-            _activeSelf = value;
-            Wake();
-        }
 
         // Unity makes components through the engine; here any constructor, public or not, will do.
         public T AddComponent<T>() where T : Component
@@ -107,7 +100,6 @@ namespace UnityEngine
 
         public GameObject gameObject => Owner;
         public Transform transform => Owner.transform;
-        public string tag { get => Owner.tag; set => Owner.tag = value; }
 
         internal override Object NameOwner => Owner is null ? this : Owner;
 

@@ -9,21 +9,12 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
     }
 
     public enum FindObjectsSortMode
     {
         None,
-        InstanceID
     }
 
     public class Object
@@ -112,8 +103,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => !(o is null) && !o._destroyed;
-
         // As Unity's: live objects by reference, a destroyed one equal to null.
         public override bool Equals(object other)
         {
@@ -122,8 +111,6 @@ namespace UnityEngine
         }
 
         public override int GetHashCode() => _id;
-
-        public override string ToString() => $"{name} ({GetType().FullName})";
     }
 
     public static class Resources

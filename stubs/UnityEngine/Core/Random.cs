@@ -8,15 +8,9 @@ namespace UnityEngine
 
         public static void InitState(int seed) => _random = new System.Random(seed);
 
-        public static float value => (float)_random.NextDouble();
-
         // Both ends can come out for floats, as in Unity.
         public static float Range(float minInclusive, float maxInclusive) =>
             minInclusive + (maxInclusive - minInclusive) * (float)_random.NextDouble();
-
-        // The upper end is excluded for ints; an empty range gives its minimum.
-        public static int Range(int minInclusive, int maxExclusive) =>
-            maxExclusive > minInclusive ? _random.Next(minInclusive, maxExclusive) : minInclusive;
 
         // Uniform over the sphere: height uniform in -1..1, angle uniform around it.
         public static Vector3 onUnitSphere

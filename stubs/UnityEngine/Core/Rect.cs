@@ -1,10 +1,9 @@
 /* Stand-in for Unity's Rect and RectOffset: GUI rectangles (x right, y down in GUI space) and the
  * padding, margin and border sizes GUIStyle keeps. */
-using System;
 
 namespace UnityEngine
 {
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         private float _x;
         private float _y;
@@ -19,10 +18,6 @@ namespace UnityEngine
             _height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) =>
             new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
@@ -30,8 +25,6 @@ namespace UnityEngine
         public float y { get => _y; set => _y = value; }
         public float width { get => _width; set => _width = value; }
         public float height { get => _height; set => _height = value; }
-        public Vector2 position { get => new Vector2(_x, _y); set { _x = value.x; _y = value.y; } }
-        public Vector2 size { get => new Vector2(_width, _height); set { _width = value.x; _height = value.y; } }
         public Vector2 center => new Vector2(_x + _width / 2f, _y + _height / 2f);
 
         // Moving one edge keeps the opposite edge where it was, as in Unity.
@@ -42,16 +35,6 @@ namespace UnityEngine
 
         // Left and top edges are inside, right and bottom ones outside, as in Unity.
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-
-        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
-
-        public bool Equals(Rect other) => _x == other._x && _y == other._y && _width == other._width && _height == other._height;
-        public override bool Equals(object other) => other is Rect r && Equals(r);
-        public override int GetHashCode() => HashCode.Combine(_x, _y, _width, _height);
-        public override string ToString() =>
-            FormattableString.Invariant($"(x:{_x:F2}, y:{_y:F2}, width:{_width:F2}, height:{_height:F2})");
     }
 
     public class RectOffset
@@ -72,9 +55,5 @@ namespace UnityEngine
         public int bottom { get; set; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-
-        // Grows a rect by the offsets (Add) or shrinks it (Remove), as GUIStyle does with padding.
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
     }
 }

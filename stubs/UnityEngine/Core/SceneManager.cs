@@ -2,7 +2,6 @@
  * UnityAction delegate that sceneLoaded uses. Loading only makes the scene and raises sceneLoaded:
  * the host builds the world itself, so no objects are loaded or destroyed here, and the load is
  * done at once rather than on the next frame. */
-using System;
 
 namespace UnityEngine.Events
 {
@@ -21,29 +20,22 @@ namespace UnityEngine.SceneManagement
 
     // Each load makes a new scene with its own handle, so loading the same build index twice gives
     // two scenes that differ, as in Unity.
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         private readonly int _handle;
         private readonly int _buildIndex;
-        private readonly string _name;
 
-        internal Scene(int handle, int buildIndex, string name)
+        internal Scene(int handle, int buildIndex)
         {
             _handle = handle;
             _buildIndex = buildIndex;
-            _name = name;
         }
 
         // The default scene is Unity's invalid one: build index -1 and no name.
         public int buildIndex => _handle == 0 ? -1 : _buildIndex;
-        public string name => _name ?? "";
 
         public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
         public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
-
-        public bool Equals(Scene other) => _handle == other._handle;
-        public override bool Equals(object other) => other is Scene s && Equals(s);
-        public override int GetHashCode() => _handle;
     }
 
     public static class SceneManager
@@ -58,7 +50,7 @@ namespace UnityEngine.SceneManagement
         // Single makes the new scene the active one before sceneLoaded; Additive leaves it.
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
         {
-            var scene = new Scene(++_lastHandle, sceneBuildIndex, "Scene" + sceneBuildIndex);
+            var scene = new Scene(++_lastHandle, sceneBuildIndex);
             if (mode == LoadSceneMode.Single) _active = scene;
             sceneLoaded?.Invoke(scene, mode);
         }

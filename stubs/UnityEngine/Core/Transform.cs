@@ -27,8 +27,6 @@ namespace UnityEngine
         // A copy, so a caller can reparent or destroy children while going through them.
         internal Transform[] Children() => _children.ToArray();
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
         // With worldPositionStays the world position, rotation and (lossy) scale are kept and the
         // local values recomputed under the new parent; otherwise the local values are kept.
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -71,15 +69,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-
-        public Matrix4x4 localToWorldMatrix
-        {
-            get
-            {
-                Matrix4x4 local = Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
-                return _parent is null ? local : _parent.localToWorldMatrix * local;
-            }
-        }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {

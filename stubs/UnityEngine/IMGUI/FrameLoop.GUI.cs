@@ -41,8 +41,6 @@ namespace UnityEngine
             public bool Enabled;
 
             public Vector2 Center => Rect.center;
-
-            public override string ToString() => $"{Kind} \"{Text}\" {Rect}";
         }
 
         private static readonly List<(EventType Type, Vector2 Point)> _mouseEvents = new List<(EventType, Vector2)>();

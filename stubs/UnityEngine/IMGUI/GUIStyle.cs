@@ -8,30 +8,18 @@ namespace UnityEngine
 {
     public enum TextAnchor
     {
-        UpperLeft,
-        UpperCenter,
-        UpperRight,
         MiddleLeft,
         MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
     }
 
     public enum FontStyle
     {
-        Normal,
         Bold,
-        Italic,
-        BoldAndItalic
     }
 
     public class GUIContent
     {
         public static readonly GUIContent none = new GUIContent("");
-
-        public GUIContent() : this("") { }
 
         public GUIContent(string text)
         {

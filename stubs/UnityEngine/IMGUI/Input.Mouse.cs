@@ -12,9 +12,6 @@ namespace UnityEngine
         // Only the left button is driven by the host.
         public static bool GetMouseButton(int button) => button == 0 && _mouseHeld;
 
-        // Unity's origin is the bottom-left corner of the screen here, unlike GUI coordinates.
-        public static Vector3 mousePosition => new Vector3(_mouseGui.x, Screen.height - _mouseGui.y, 0f);
-
         internal static Vector2 mouseGui => _mouseGui;
 
         // Called as each mouse event is delivered, so OnGUI sees the button as that event leaves it.

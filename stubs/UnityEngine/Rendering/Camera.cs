@@ -8,10 +8,6 @@ namespace UnityEngine
     public enum CameraType
     {
         Game = 1,
-        SceneView = 2,
-        Preview = 4,
-        VR = 8,
-        Reflection = 16
     }
 
     public class Camera : Behaviour

@@ -72,14 +72,11 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
 
         public Vector2 GetTextureScale(int nameID) => _scales.TryGetValue(nameID, out Vector2 value) ? value : Vector2.one;
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
         public void SetTextureScale(int nameID, Vector2 value) => _scales[nameID] = value;
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
 
         public Vector2 GetTextureOffset(int nameID) => _offsets.TryGetValue(nameID, out Vector2 value) ? value : Vector2.zero;
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public void SetTextureOffset(int nameID, Vector2 value) => _offsets[nameID] = value;
-        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum MotionVectorGenerationMode
     {
-        Camera = 0,
         Object = 1,
         ForceNoMotion = 2
     }
@@ -70,23 +69,17 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
     }
 
     public enum LightProbeUsage
     {
         Off = 0,
         BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
     }
 
     public enum ReflectionProbeUsage
     {
         Off = 0,
         BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
-        Simple = 3
     }
 }

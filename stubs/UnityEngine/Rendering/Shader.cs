@@ -38,8 +38,6 @@ namespace UnityEngine
 
         public static void SetGlobalVector(int nameID, Vector4 value) => _globalVectors[nameID] = value;
 
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
-
         public static Vector4 GetGlobalVector(int nameID) =>
             _globalVectors.TryGetValue(nameID, out Vector4 value) ? value : default;
 

@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 namespace UnityEngine.Rendering
 {
     [StructLayout(LayoutKind.Sequential)]
-    public struct SphericalHarmonicsL2 : IEquatable<SphericalHarmonicsL2>
+    public struct SphericalHarmonicsL2
     {
         private float shr0, shr1, shr2, shr3, shr4, shr5, shr6, shr7, shr8;
         private float shg0, shg1, shg2, shg3, shg4, shg5, shg6, shg7, shg8;
@@ -47,26 +47,6 @@ namespace UnityEngine.Rendering
         {
             for (int i = 0; i < 27; i++) lhs.Coefficient(i) *= rhs;
             return lhs;
-        }
-
-        public static bool operator ==(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs) => lhs.Equals(rhs);
-
-        public static bool operator !=(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs) => !lhs.Equals(rhs);
-
-        public bool Equals(SphericalHarmonicsL2 other)
-        {
-            for (int i = 0; i < 27; i++)
-                if (Coefficient(i) != other.Coefficient(i)) return false;
-            return true;
-        }
-
-        public override bool Equals(object other) => other is SphericalHarmonicsL2 sh && Equals(sh);
-
-        public override int GetHashCode()
-        {
-            var hash = new HashCode();
-            for (int i = 0; i < 27; i++) hash.Add(Coefficient(i));
-            return hash.ToHashCode();
         }
     }
 }

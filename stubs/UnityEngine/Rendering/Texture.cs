@@ -8,22 +8,17 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5
     }
 
     public enum TextureWrapMode
     {
         Repeat = 0,
         Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
     }
 
     public enum FilterMode
     {
-        Point = 0,
         Bilinear = 1,
         Trilinear = 2
     }

@@ -7,13 +7,11 @@ namespace UnityEngine.Rendering.Universal
     public enum RenderingMode
     {
         Forward = 0,
-        Deferred = 1,
         ForwardPlus = 2
     }
 
     public enum LightRenderingMode
     {
-        Disabled = 0,
         PerVertex = 2,
         PerPixel = 1
     }

@@ -33,8 +33,6 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
-
         // Unity finds a component's parameters among its fields, as here.
         public void SetAllOverridesTo(bool state)
         {
