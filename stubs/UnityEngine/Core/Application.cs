@@ -1,5 +1,5 @@
 /* Stand-in for Unity's Application, Screen, Cursor and CursorLockMode: values the host sets through
- * FrameLoop (batch mode, screen size) or the plug-in sets itself (the cursor). */
+ * FrameLoop (batch mode) or the plug-in sets itself (the cursor); the screen is a fixed 1920x1080. */
 namespace UnityEngine
 {
     public static class Application
@@ -9,8 +9,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; internal set; } = 1920;
-        public static int height { get; internal set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public enum CursorLockMode

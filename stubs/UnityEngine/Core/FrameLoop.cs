@@ -1,10 +1,10 @@
 /* Stand-in for Unity's engine loop, and the one stand-in-only class (Unity has no FrameLoop): it
  * does what the engine does by itself, driven by the host (the start and the tests). Frame runs
  * one frame (time, keys, Update, LateUpdate, each camera's render events, then OnGUI through the
- * IMGUI part); the host also presses keys, sets batch mode and the screen size, and resets
- * everything between tests. Messages (Awake, Update, LateUpdate, OnGUI, OnDestroy) are private
- * methods found by reflection, as Unity finds them. Part files: Rendering/FrameLoop.Rendering.cs
- * (ResetRendering), IMGUI/FrameLoop.GUI.cs (RunGUI, ResetGUI and the mouse). */
+ * IMGUI part); the host also presses keys, sets batch mode and resets everything between tests.
+ * Messages (Awake, Update, LateUpdate, OnGUI, OnDestroy) are private methods found by reflection,
+ * as Unity finds them. Part files: Rendering/FrameLoop.Rendering.cs (ResetRendering),
+ * IMGUI/FrameLoop.GUI.cs (RunGUI, ResetGUI and the mouse). */
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -110,8 +110,6 @@ namespace UnityEngine
             Input.ResetKeys();
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
-            Screen.width = 1920;
-            Screen.height = 1080;
             Application.isBatchMode = false;
             SceneManager.Reset();
             Random.InitState(0);

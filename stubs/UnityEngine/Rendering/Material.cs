@@ -87,6 +87,5 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(val)) _tags.Remove(tag);
             else _tags[tag] = val;
         }
-
     }
 }

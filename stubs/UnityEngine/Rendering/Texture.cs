@@ -93,8 +93,7 @@ namespace UnityEngine
         private Color[] Pixels() => _pixels
             ?? throw new InvalidOperationException($"Texture '{name}' is not readable."); // UnityException in Unity
 
-        // Coordinates outside the texture repeat or clamp by the wrap mode, as Unity's GetPixel does
-        // (the mirror modes, which nothing here uses, clamp).
+        // Coordinates outside the texture repeat or clamp by the wrap mode, as Unity's GetPixel does.
         private int Index(int x, int y) => Wrap(y, height, wrapModeV) * width + Wrap(x, width, wrapModeU);
 
         private static int Wrap(int i, int size, TextureWrapMode mode) =>
