@@ -72,12 +72,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void Wake(MonoBehaviour behaviour)
-        {
-            behaviour.Awoken = true;
-            Send(behaviour, "Awake");
-        }
-
         private static MethodInfo Message(Type type, string message)
         {
             if (_messages.TryGetValue((type, message), out MethodInfo cached)) return cached;

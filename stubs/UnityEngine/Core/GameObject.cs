@@ -1,5 +1,6 @@
 /* Stand-in for Unity's GameObject, Component, Behaviour and MonoBehaviour: objects with components
- * and a transform hierarchy, active flags, AddComponent (calling Awake), lookups and Destroy. */
+ * and a transform hierarchy, AddComponent (calling Awake), lookups and Destroy. Nothing here makes
+ * an object inactive, so every object is active. */
 using System;
 using System.Collections.Generic;
 
@@ -8,9 +9,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         private readonly List<Component> _components = new List<Component>();
-        private bool _activeSelf = true;
         private bool _dying;
-
 
         public GameObject(string name)
         {
@@ -22,7 +21,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeInHierarchy => _activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
 
         // Unity makes components through the engine; here any constructor, public or not, will do.
@@ -30,7 +28,7 @@ namespace UnityEngine
         {
             var component = (T)Activator.CreateInstance(typeof(T), nonPublic: true);
             Attach(component);
-            if (component is MonoBehaviour behaviour && activeInHierarchy) FrameLoop.Wake(behaviour);
+            if (component is MonoBehaviour behaviour) FrameLoop.Send(behaviour, "Awake");
             return component;
         }
 
@@ -40,19 +38,17 @@ namespace UnityEngine
             return default;
         }
 
-        // Unity clears the list first; inactive objects (and so their children) are skipped
-        // unless includeInactive.
+        // Unity clears the list first; with every object active, includeInactive changes nothing.
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
             result.Clear();
-            Collect(includeInactive, result);
+            Collect(result);
         }
 
-        private void Collect<T>(bool includeInactive, List<T> result)
+        private void Collect<T>(List<T> result)
         {
-            if (!includeInactive && !activeInHierarchy) return;
             foreach (Component c in _components) if (c is T t) result.Add(t);
-            for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.Collect(includeInactive, result);
+            for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.Collect(result);
         }
 
         private void Attach(Component component)
@@ -61,18 +57,7 @@ namespace UnityEngine
             _components.Add(component);
         }
 
-        // Behaviours added while the object was inactive get their Awake once it becomes active,
-        // as in Unity.
-        internal void Wake()
-        {
-            if (!activeInHierarchy) return;
-            foreach (Component c in _components.ToArray())
-                if (c is MonoBehaviour b && b != null && !b.Awoken) FrameLoop.Wake(b);
-            foreach (Transform child in transform.Children()) child.gameObject.Wake();
-        }
-
-        // Children first, then this object's components; OnDestroy only reaches behaviours that
-        // were awake, as in Unity.
+        // Children first, then this object's components.
         internal void DestroyHierarchy()
         {
             if (_dying) return;
@@ -89,7 +74,7 @@ namespace UnityEngine
         internal void RemoveComponent(Component component)
         {
             if (component is Transform || !_components.Remove(component)) return;
-            if (component is MonoBehaviour b && b.Awoken) FrameLoop.Send(b, "OnDestroy");
+            if (component is MonoBehaviour b) FrameLoop.Send(b, "OnDestroy");
             component.Kill();
         }
     }
@@ -112,12 +97,10 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && Owner.activeInHierarchy;
+        public bool isActiveAndEnabled => enabled;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        // Set once Awake has been sent; OnDestroy is only sent to behaviours that woke.
-        internal bool Awoken;
     }
 }

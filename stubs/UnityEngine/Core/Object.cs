@@ -75,15 +75,11 @@ namespace UnityEngine
             _live.Clear();
         }
 
-        // Components on active GameObjects (disabled Behaviours included), or active GameObjects.
+        // Components (disabled Behaviours included) and GameObjects, but no assets.
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             var found = new List<T>();
-            foreach (Object o in _live)
-            {
-                if (!(o is T t)) continue;
-                if (o is Component c ? c.gameObject.activeInHierarchy : o is GameObject g && g.activeInHierarchy) found.Add(t);
-            }
+            foreach (Object o in _live) if (o is T t && (o is Component || o is GameObject)) found.Add(t);
             return found.ToArray();
         }
 

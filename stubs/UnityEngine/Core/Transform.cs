@@ -43,8 +43,6 @@ namespace UnityEngine
                 this.rotation = rotation;
                 _localScale = parent is null ? scale : Divide(scale, parent.lossyScale);
             }
-            // Moving under an active parent can activate behaviours that have not woken yet.
-            if (parent != null) gameObject.Wake();
         }
 
         public Vector3 localPosition { get => _localPosition; set { ThrowIfDestroyed(); _localPosition = value; } }
