@@ -138,12 +138,16 @@ public static class Harness
         FrameLoop.Frame(0.01f);
     }
 
+    // The point on the slider's track at a fraction of its travel (the menu's thumb is 22 wide).
+    public static Vector2 SliderPoint(FrameLoop.DrawnItem slider, float fraction) =>
+        new Vector2(slider.Rect.x + 11f + fraction * (slider.Rect.width - 22f), slider.Center.y);
+
     /// <summary>
     /// Presses the slider at a fraction of its travel, holds it for a frame, then lets go.
     /// </summary>
     public static void Drag(FrameLoop.DrawnItem slider, float fraction)
     {
-        var point = new Vector2(slider.Rect.x + 11f + fraction * (slider.Rect.width - 22f), slider.Center.y);
+        Vector2 point = SliderPoint(slider, fraction);
         FrameLoop.MouseDown(slider.Center);
         FrameLoop.Frame(0.01f);
         FrameLoop.MouseDrag(point);

@@ -414,7 +414,7 @@ public class JobTests
 
         // The clock holds while the slider is held and runs on from where it was let go.
         FrameLoop.DrawnItem slider = FrameLoop.ControlBelow("Time of day");
-        var evening = new Vector2(slider.Rect.x + 11f + 0.75f * (slider.Rect.width - 22f), slider.Center.y);
+        Vector2 evening = SliderPoint(slider, 0.75f);
         FrameLoop.MouseDown(evening);
         FrameLoop.Frame(0.01f);
         Assert.Equal("18:00", MenuTime());
