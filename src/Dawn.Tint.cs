@@ -495,9 +495,9 @@ public partial class DawnPlugin
 
     private static Color SkyHorizon(SkyKey key)
     {
-        // Added in linear space and clamped per channel.
+        // Added in linear space, clamped per channel and turned back into a gamma colour, as materials take.
         Color linear = key.Bottom.linear + key.Horizon.linear * key.HorizonAmount;
-        return new Color(Mathf.Clamp01(linear.r), Mathf.Clamp01(linear.g), Mathf.Clamp01(linear.b));
+        return new Color(Mathf.Clamp01(linear.r), Mathf.Clamp01(linear.g), Mathf.Clamp01(linear.b)).gamma;
     }
 
     private static Color SkyRatio(Color day, Color now)

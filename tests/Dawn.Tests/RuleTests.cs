@@ -98,6 +98,8 @@ public class RuleTests
         Material sky = RenderSettings.skybox;
         Color horizon = sky.GetColor("_SkyGradientBottom").linear
                         + sky.GetColor("_HorizonLineColor").linear * sky.GetFloat("_HorizonLineContribution");
+        // Written as the gamma colour of that linear sum, as the sky shows it.
+        horizon = horizon.gamma;
         Near(new Color(horizon.r, horizon.g, horizon.b, shallow.a), world.Water.GetColor("_ShallowColor"), 0.0001f);
         float grey = foam.grayscale * 0.5f;
         Near(new Color(grey, grey, grey, foam.a), world.Water.GetColor("_FoamColor"));

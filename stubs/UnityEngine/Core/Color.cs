@@ -1,5 +1,5 @@
 /* Stand-in for Unity's Color, Color32 and ColorUtility: float and byte colours with Unity's
- * operators, clamped Lerp, sRGB-to-linear conversion, grayscale and #hex parsing. */
+ * operators, clamped Lerp, sRGB-to-linear conversion and back, grayscale and #hex parsing. */
 using System;
 using System.Globalization;
 
@@ -28,6 +28,7 @@ namespace UnityEngine
 
         // Alpha stays as it is: only colour channels are stored gamma encoded.
         public Color linear => new Color(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
+        public Color gamma => new Color(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
 
         public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
 

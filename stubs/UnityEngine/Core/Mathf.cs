@@ -66,5 +66,9 @@ namespace UnityEngine
         // The exact sRGB transfer function; Color.linear uses it per channel.
         public static float GammaToLinearSpace(float value) =>
             value <= 0.04045f ? value / 12.92f : Pow((value + 0.055f) / 1.055f, 2.4f);
+
+        // Its inverse, for Color.gamma.
+        public static float LinearToGammaSpace(float value) =>
+            value <= 0.0031308f ? value * 12.92f : 1.055f * Pow(value, 1f / 2.4f) - 0.055f;
     }
 }
