@@ -84,7 +84,7 @@ public partial class DawnPlugin
         new LampModel { Name = "Table Lamp", Object = "MD_TableLight", Glass = "White 5", Kind = LampKind.Lamp, LightRange = 0.9f, HaloSize = 0.3f },
         new LampModel { Name = "Side Lamp", Object = "MD_Side_Lamp", Glass = "M_Glass Opaque Halloween Y", Kind = LampKind.Lamp, LightRange = 4f, HaloSize = 0.45f },
         new LampModel { Name = "Tool Shop Lamp", Object = "MD_ToolShop_Building_Lamp", Glass = "M_Glass Opaque Small", Kind = LampKind.Lamp, LightRange = 4f, HaloSize = 0.4f },
-        new LampModel { Name = "Tool Shop Bulb", Object = "MD_ToolShop_Building_Deck Light", Glass = "White Light 5", Kind = LampKind.StringBulb, HaloSize = 0.16f },
+        new LampModel { Name = "Tool Shop Bulb", Object = "MD_ToolShop_Building_Deck Light", Glass = "White Light 5", Kind = LampKind.StringBulb, HaloSize = StringBulbHalo },
         new LampModel { Name = "Cafeteria Rings", Object = "MD_SchoolRoof Light", Glass = "M_SchoolBlue", Kind = LampKind.CafeteriaRing, LightRange = 14f },
         new LampModel { Name = "Lighthouse Glass", Object = "LightHouse Base", Glass = "Light Glass", Kind = LampKind.Lighthouse, LightRange = 30f, HaloSize = 2.5f },
         new LampModel { Name = "Campfire", Object = "MD_Tent Fire 1", Kind = LampKind.Campfire, LightRange = 9f },
@@ -317,11 +317,11 @@ public partial class DawnPlugin
     {
         // Lights sit at 90% of the smaller horizontal half-size: a ring 10 wide and 8 deep gives a
         // radius of 3.6.
-        float radius = Mathf.Min(ring.extents.x, ring.extents.z) * 0.9f;
-        for (int i = 0; i < 6; i++)
+        float radius = Mathf.Min(ring.extents.x, ring.extents.z) * CafeteriaLightSpread;
+        for (int i = 0; i < CafeteriaLightCount; i++)
         {
             // Six lights 60 degrees apart at the bottom of the ring's bounds.
-            float angle = i * Mathf.PI * 2f / 6f;
+            float angle = i * Mathf.PI * 2f / CafeteriaLightCount;
             Vector3 position = new Vector3(ring.center.x + Mathf.Cos(angle) * radius,
                                            ring.min.y,
                                            ring.center.z + Mathf.Sin(angle) * radius);

@@ -39,7 +39,7 @@ public partial class DawnPlugin
     /// <summary>
     /// Height starts small; GUILayout.Window grows it to fit the content.
     /// </summary>
-    private Rect _menuRect = new Rect(40f, 40f, 460f, 10f);
+    private Rect _menuRect = new Rect(40f, 40f, MenuWidth, 10f);
     private float _menuScale = 1f;
     /// <summary>
     /// Large until the first repaint measures the real content height.

@@ -128,7 +128,7 @@ public partial class DawnPlugin : BaseUnityPlugin
         _nightBrightness.Value = Mathf.Clamp01(_nightBrightness.Value);
         _starCount.Value = Mathf.Clamp(_starCount.Value, 0, 6000);
         _shootingStarSeconds.Value = Mathf.Max(5f, _shootingStarSeconds.Value);
-        _lightDistance.Value = _lightDistance.Value <= 0f || _lightDistance.Value >= 150f ? 0f : Mathf.Max(10f, _lightDistance.Value);
+        _lightDistance.Value = _lightDistance.Value <= 0f || _lightDistance.Value >= MaxLightDistance ? 0f : Mathf.Max(10f, _lightDistance.Value);
     }
 
     // Only a full scene load sets the world up or tears it down; additive loads are ignored.
