@@ -16,7 +16,6 @@ using UnityEngine.Rendering.Universal;
 using LightType = UnityEngine.LightType;
 using LightShadows = UnityEngine.LightShadows;
 using Object = UnityEngine.Object;
-using BulbBatches = DeckLightInstancing;
 
 public partial class DawnPlugin
 {
@@ -186,7 +185,7 @@ public partial class DawnPlugin
     {
         // Instanced bulbs share one material each.
         StreetLampInstancing streets = Object.FindAnyObjectByType<StreetLampInstancing>();
-        BulbBatches strings = Object.FindAnyObjectByType<BulbBatches>();
+        DeckLightInstancing strings = Object.FindAnyObjectByType<DeckLightInstancing>();
         // Either batch may be missing; AddInstancedBulb ignores the resulting null.
         AddInstancedBulb(streets != null ? streets.ToonInstanceMat2 : null);
         AddInstancedBulb(strings != null ? strings.ToonInstanceMat2 : null);

@@ -15,7 +15,6 @@ using UnityEngine.Rendering.Universal;
 using LightType = UnityEngine.LightType;
 using LightShadows = UnityEngine.LightShadows;
 using Object = UnityEngine.Object;
-using BulbBatches = DeckLightInstancing;
 
 public partial class DawnPlugin
 {
