@@ -83,7 +83,7 @@ public partial class DawnPlugin
     private float RealHour()
     {
         // Local time, not UTC, so midnight is still night here.
-        System.DateTime now = DateTime.Now.AddHours(_clockOffset.Value);
+        DateTime now = DateTime.Now.AddHours(_clockOffset.Value);
         return (float)now.TimeOfDay.TotalHours;
     }
 
@@ -104,13 +104,13 @@ public partial class DawnPlugin
 
         if (_mode.Value == TimeMode.RealClock)
         {
-            System.DateTime now = DateTime.Now.AddHours(_clockOffset.Value + _realClockShift);
+            DateTime now = DateTime.Now.AddHours(_clockOffset.Value + _realClockShift);
             // While paused the hour stays put; SetHour is called when the pause ends so the shift
             // matches the held hour.
             if (!paused) _hour = (float)now.TimeOfDay.TotalHours;
             // Whole days since a fixed reference date on the shifted local clock, so the aurora's
             // night choice changes day by day.
-            _day = (int)(now.Date - new System.DateTime(2000, 1, 1)).TotalDays;
+            _day = (int)(now.Date - new DateTime(2000, 1, 1)).TotalDays;
 
             // Days since a known new moon divided by the lunar cycle length; the fraction is the
             // phase, 0 new and 0.5 full.

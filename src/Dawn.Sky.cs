@@ -100,7 +100,7 @@ public partial class DawnPlugin
     private float _originalSunDiscMultiplier;
 
     private float _originalReflection;
-    private UnityEngine.Rendering.SphericalHarmonicsL2 _originalAmbient;
+    private SphericalHarmonicsL2 _originalAmbient;
     /// <summary>
     /// Ambient is only written back when it was saved in this setup.
     /// </summary>
