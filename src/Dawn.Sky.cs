@@ -328,17 +328,17 @@ public partial class DawnPlugin
         }
 
         // Ambient light moves from the world's own toward a dim blue as the sun goes down.
-        float look = Ramp(-10f, 10f, _sunElevation);
+        float daylight = Ramp(-10f, 10f, _sunElevation);
         // Ambient blends from the world's own at 10 degrees up to this dim blue at 10 below. It is
         // divided by 0.4, so the default brightness of 0.55 scales it by 1.375, and a full moon
         // high in the sky doubles it.
         Color night = new Color(0.1f, 0.12f, 0.2f) * (_nightBrightness.Value / 0.4f) * (1f + Moonlight);
         SphericalHarmonicsL2 dark = default;
         dark.AddAmbientLight(night);
-        // Spherical harmonics add and scale per coefficient, so this is a straight blend: at look
-        // 0.5 each side gives half.
-        RenderSettings.ambientProbe = _originalAmbient * look + dark * (1f - look);
-        RenderSettings.reflectionIntensity = Mathf.Lerp(0.2f, _originalReflection, look);
+        // Spherical harmonics add and scale per coefficient, so this is a straight blend: at
+        // daylight 0.5 each side gives half.
+        RenderSettings.ambientProbe = _originalAmbient * daylight + dark * (1f - daylight);
+        RenderSettings.reflectionIntensity = Mathf.Lerp(0.2f, _originalReflection, daylight);
     }
 
     /// <summary>

@@ -468,9 +468,9 @@ public partial class DawnPlugin
         // Without the sky copy there are no sky colours to follow, so the water keeps its own.
         if (_skybox == null) { RestoreWater(); return; }
 
-        Color blue = SkyHorizon(_currentSky);
+        Color horizon = SkyHorizon(_currentSky);
         // How much each channel of the horizon has changed since day.
-        Color day = SkyRatio(SkyHorizon(_daySky), blue);
+        Color change = SkyRatio(SkyHorizon(_daySky), horizon);
         // 0 at the day key's 15 degrees and above, 1 at the golden hour's 6 degrees and below.
         float match = Ramp(_daySky.Elevation, GoldenHourSky.Elevation, _sunElevation);
 
@@ -486,8 +486,8 @@ public partial class DawnPlugin
         foreach (WaterMaterial w in _water)
         {
             if (w.Material == null) continue;
-            w.Material.SetColor(BaseColor, WaterColor(w.Base, day, blue, match));
-            w.Material.SetColor(WaterShallow, WaterColor(w.Shallow, day, blue, match));
+            w.Material.SetColor(BaseColor, WaterColor(w.Base, change, horizon, match));
+            w.Material.SetColor(WaterShallow, WaterColor(w.Shallow, change, horizon, match));
             w.Material.SetColor(WaterFoam, FoamColor(w.Foam, level, grey));
             w.Material.SetColor(WaterIntersection, FoamColor(w.Intersection, level, grey));
         }
