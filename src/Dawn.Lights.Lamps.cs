@@ -528,7 +528,6 @@ public partial class DawnPlugin
         // float.PositiveInfinity squared stays infinite, so nothing is cut by distance. String
         // lights use 0.64 of this, which is 0.8 of the distance.
         float maxSqr = limit * limit;
-        // String lights get a shorter reach than the lamps.
         float stringSqr = maxSqr * 0.64f;
 
         foreach (Light l in _streetLamps) ShowIfSeen(l, lampsOn, eye, maxSqr);
@@ -547,7 +546,6 @@ public partial class DawnPlugin
         // Tested against a cube twice the light's range wide centred on it, so a light off screen
         // whose light reaches into view stays on.
         Vector3 where = light.transform.position;
-        // The bound has to contain everything the light can reach, not just the source point.
         bool seen = on && (where - eye).sqrMagnitude < maxSqrDistance
             && GeometryUtility.TestPlanesAABB(_frustum,
                    new Bounds(where, Vector3.one * (light.range * 2f)));

@@ -124,7 +124,6 @@ public partial class DawnPlugin
         // Textures can be unloaded behind our back, so a missing background rebuilds the styles.
         if (_panel == null || _panel.normal.background == null) BuildStyles();
 
-        // Every size below is written for 1080p and scaled up with the screen.
         _menuScale = Mathf.Max(1f, Screen.height / 1080f);
         // Sizes are kept for 1080 pixels and scaled up on taller screens: a 2160-pixel screen
         // gives 2, while smaller screens stay at 1.

@@ -327,7 +327,6 @@ public partial class DawnPlugin
                 _originalSunDiscMultiplier * Ramp(-1.5f, 0.5f, _sunElevation));
         }
 
-        // Ambient light moves from the world's own toward a dim blue as the sun goes down.
         float daylight = Ramp(-10f, 10f, _sunElevation);
         // Ambient blends from the world's own at 10 degrees up to this dim blue at 10 below. It is
         // divided by 0.4, so the default brightness of 0.55 scales it by 1.375, and a full moon
@@ -593,7 +592,6 @@ public partial class DawnPlugin
         _moonPixels = new Color32[MoonTextureSize * MoonTextureSize];
         _moonAlbedo = new float[MoonTextureSize * MoonTextureSize];
 
-        // A few large dark seas and many small craters.
         var random = new System.Random(2210);
         // Seven large seas and nineteen small craters, with a fixed seed so the moon looks the
         // same every load.
@@ -840,7 +838,6 @@ public partial class DawnPlugin
 
     private void ScheduleShootingStar()
     {
-        // Exponentially distributed waits around the configured average.
         float wait = -Mathf.Log(1f - UnityEngine.Random.Range(0f, 0.999f)) * _shootingStarSeconds.Value;
         // Exponential waits around the configured average. The draw stops at 0.999, so the longest
         // wait is about 6.9 times the average, and waits under 2 s become 2 s.

@@ -178,8 +178,6 @@ public partial class DawnPlugin
                         _lightColorFlags.Add(new LightColorFlag { Material = material, Property = flag, Original = material.GetFloat(flag) });
                 continue;
             }
-            // Legacy transparent materials are moved to the URP unlit shader so they have a colour
-            // to tint.
             if (name == "Unlit/Transparent")
             {
                 // Moved to the URP unlit shader so it has a colour to tint; alpha is left alone.
@@ -189,7 +187,6 @@ public partial class DawnPlugin
             // Materials with "Light" in the name keep their colour.
             if (name == "Universal Render Pipeline/Unlit")
             {
-                // Light sources keep their colour.
                 if (!material.name.Contains("Light")) TrackTint(material, BaseColor);
                 continue;
             }
@@ -318,7 +315,6 @@ public partial class DawnPlugin
         {
             // Materials loaded after setup are picked up every ten seconds.
             _nextMaterialScan = Time.unscaledTime + 10f;
-            // Picks up materials that were loaded after setup.
             ScanMaterials();
         }
 
@@ -354,7 +350,6 @@ public partial class DawnPlugin
         // At night toon materials take the light's colour fully.
         foreach (LightColorFlag f in _lightColorFlags)
         {
-            // At full night toon light-colour flags reach 1.
             if (f.Material != null) f.Material.SetFloat(f.Property, Mathf.Lerp(f.Original, 1f, night));
         }
         WriteFires(tint, night);
